@@ -192,14 +192,7 @@ namespace UnityEngine
 
     public struct Vector3
     {
-        public float x, y, z;
-
-        public Vector3(float x, float y, float z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
+        public static Vector3 zero => new Vector3();
     }
 
     // A bundle here is text, one asset path a line; each asset it holds is a blank object named by its file.
